@@ -4,8 +4,6 @@ using System.Text;
 
 namespace PosPrinterService.Services
 {
-    public enum TextAlign { Left, Center, Right }
-
     /// <summary>
     /// Accumulates ESC/POS commands. Methods append to an internal buffer and return this
     /// so calls can be chained. Call Build() to get the final byte sequence.

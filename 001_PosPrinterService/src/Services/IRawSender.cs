@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 
 namespace PosPrinterService.Services;
 
+// Two delivery paths: the Windows spooler (any installed printer)
+// and a raw TCP socket (any printer with an IP).
 /// <summary>Sends raw ESC/POS bytes to a printer; one per connection type.</summary>
 public interface IRawSender
 {
@@ -12,6 +14,7 @@ public interface IRawSender
     /// </summary>
     Task SendAsync(byte[] data, PrinterConfig config);
 
-    /// <summary>What the printer says about itself (powered on, paper loaded, cover closed...).</summary>
+    /// <summary>What the printer says about itself (powered on, paper loaded, cover closed...).
+    /// Cheap availability check that never prints a test page.</summary>
     PrinterState GetState(PrinterConfig config);
 }

@@ -3,16 +3,6 @@ using System.Net.Sockets;
 
 namespace PosPrinterService.Services
 {
-    // Two delivery paths: the Windows spooler (any installed printer)
-    // and a raw TCP socket (any printer with an IP).
-    public interface IRawSender
-    {
-        Task SendAsync(byte[] data, PrinterConfig config);
-
-        /// <summary>Cheap availability check that never prints a test page.</summary>
-        PrinterState GetState(PrinterConfig config);
-    }
-
     public class NetworkRawSender : IRawSender
     {
         public async Task SendAsync(byte[] data, PrinterConfig config)
