@@ -58,7 +58,7 @@ public class PosPrinterController : ControllerBase
             var config = _printers.GetConfig(printerKey);
             byte[] data = ReceiptFormatter.BuildCodePageTest(config, candidates);
             await _printers.PrintAsync(printerKey, data);
-            return Ok(new { status = "printed", printerKey, codepages = candidates });
+            return Ok(new { status = "printed", printerKey, codepages = candidates.Select(c => (int)c) });
         }
         catch (Exception ex)
         {
