@@ -1392,9 +1392,8 @@ namespace FiscalPrinterService
                 var journalPaperEnd = (result.Status[2] & 0x04) != 0;
                 var coverOpen = (result.Status[1] & 0x20) != 0;
                 var mechanismFailure = (result.Status[0] & 0x10) != 0;
-                // Here the clock flag is byte 4 bit 0x04, while status reads it from byte 0 bit
-                // 0x04. These are different bits.
-                var clockNotSet = (result.Status[4] & 0x04) != 0;
+                // The clock flag is byte 0 bit 0x04, as GetDeviceStatus and HandleError read it.
+                var clockNotSet = (result.Status[0] & 0x04) != 0;
                 var commandNotAllowed = (result.Status[1] & 0x02) != 0;
                 if (paperOut || journalPaperEnd || coverOpen || mechanismFailure || clockNotSet || commandNotAllowed)
                 {
@@ -1503,9 +1502,8 @@ namespace FiscalPrinterService
             while (DateTime.UtcNow < deadline)
             {
                 attempt++;
-                // The deadline is a UTC value, so the time printed here is UTC even though the
-                // text says local.
-                Console.WriteLine($"⚠️  {stepDescription} failed (paper/cover) - retrying in {RetryIntervalSeconds}s (attempt {attempt}, giving up at {deadline:HH:mm:ss} local)...");
+                // The deadline is a UTC value, so it is converted for the local time printed here.
+                Console.WriteLine($"⚠️  {stepDescription} failed (paper/cover) - retrying in {RetryIntervalSeconds}s (attempt {attempt}, giving up at {deadline.ToLocalTime():HH:mm:ss} local)...");
                 Thread.Sleep(RetryIntervalSeconds * 1000);
                 result = sendAction();
                 if (IsSuccess(result) || !IsRecoverableFailure(result))
