@@ -17,7 +17,7 @@ mkdir -p "$run"
 packages=(libgdiplus socat cups-daemon cups-client libcups2-dev gcc)
 missing=()
 for p in "${packages[@]}"; do
-    dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
+    dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || missing+=("$p")
 done
 if [ ${#missing[@]} -gt 0 ]; then
     apt-get update
