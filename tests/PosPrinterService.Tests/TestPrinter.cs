@@ -18,18 +18,14 @@ internal sealed class TestPrinter : IDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-    /// <summary>The bytes of the next connection that sends something.</summary>
+    /// <summary>The bytes of the next connection.</summary>
     public async Task<byte[]> ReceiveAsync()
     {
         var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
-        while (true)
-        {
-            using var client = await _listener.AcceptTcpClientAsync(timeout);
-            var bytes = new MemoryStream();
-            await client.GetStream().CopyToAsync(bytes, timeout);
-            // A status check connects and closes without sending anything.
-            if (bytes.Length > 0) return bytes.ToArray();
-        }
+        using var client = await _listener.AcceptTcpClientAsync(timeout);
+        var bytes = new MemoryStream();
+        await client.GetStream().CopyToAsync(bytes, timeout);
+        return bytes.ToArray();
     }
 
     public async Task<string> ReceiveTextAsync() => Cp1251.GetString(await ReceiveAsync());
