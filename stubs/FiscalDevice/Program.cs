@@ -158,13 +158,14 @@ namespace FiscalDevice
             return ("", 0);
         }
 
-        private (string, int) Close(bool isVoid)
+        // 38h closes the open receipt of either kind, 56h a void one only
+        private (string, int) Close(bool voidOnly)
         {
-            if (!_open || _void != isVoid || _tender < _total) return ("", NotAllowed);
+            if (!_open || (voidOnly && !_void) || _tender < _total) return ("", NotAllowed);
             _open = false;
             _documentsToday++;
             _receiptNumber++;
-            _dayTotal += isVoid ? -_total : _total;
+            _dayTotal += _void ? -_total : _total;
             Console.WriteLine($"{_header} #{_receiptNumber}: {string.Join("; ", _lines)}");
             Console.WriteLine($"  TOTAL {F2(_total)}  PAID {F2(_tender)} ({_paymentType})");
             return ($"{_documentsToday},{_receiptNumber}", 0);

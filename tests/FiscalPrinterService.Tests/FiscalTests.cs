@@ -179,7 +179,7 @@ public class FiscalTests : IDisposable
     }
 
     [Fact]
-    public async Task A_receipt_paid_short_stays_open_until_it_is_resolved()
+    public async Task A_receipt_paid_short_or_a_storno_without_its_amount_stays_open_until_it_is_resolved()
     {
         var (shortPaid, _) = await SendAsync("print", new { items = new[] { Item("Бифтек", 300), Item("Вино", 250) }, amount = 400 });
         Assert.Equal(HttpStatusCode.BadRequest, shortPaid);
@@ -198,6 +198,12 @@ public class FiscalTests : IDisposable
         Assert.Equal(HttpStatusCode.OK, resolved);
         Assert.False(string.IsNullOrEmpty(Text(body, "receiptNumber")));
         Assert.False((await SendAsync("current-receipt")).Body.GetProperty("receiptOpen").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync("print", new { items = new[] { Item("Вода", 40) }, amount = 40 })).Status);
+
+        // The void receipt of a storno sent without its amount is settled and closed the same way.
+        Assert.Equal(HttpStatusCode.BadRequest, (await SendAsync("storno", new { receiptNumber = "1", items = new[] { Item("Вода", 40) } })).Status);
+        Assert.True((await SendAsync("current-receipt")).Body.GetProperty("receiptOpen").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, (await SendAsync("resolve-stuck-receipt")).Status);
         Assert.Equal(HttpStatusCode.OK, (await SendAsync("print", new { items = new[] { Item("Вода", 40) }, amount = 40 })).Status);
     }
 
