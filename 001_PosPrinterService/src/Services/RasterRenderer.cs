@@ -74,7 +74,7 @@ internal static partial class RasterRenderer
         return (ToMonochrome(bmp), widthPx / 8, heightPx);
     }
 
-    /// <summary>A font scaled so widthChars monospace columns span widthPx.</summary>
+    /// <summary>A font scaled so widthChars monospace columns fit in widthPx.</summary>
     private static Font FitFont(int widthPx, int widthChars)
     {
         using var tmp = new Bitmap(1, 1);
@@ -83,7 +83,9 @@ internal static partial class RasterRenderer
         // Average of ten wide glyphs at a 100 px probe size gives the per-column width; the ratio
         // to the wanted width then scales that 100 px linearly.
         var charWidth = g.MeasureString(new string('M', 10), probe, PointF.Empty, StringFormat.GenericTypographic).Width / 10f;
-        var wanted = (float)widthPx / widthChars;
+        // Render sets each glyph on whole dots, so a column is a whole number of dots, rounded
+        // down: 576 px over 42 columns gives 13 dots a column, not 13.71 drawn as 14.
+        var wanted = widthPx / widthChars;
         return new Font(FontName, 100f * wanted / charWidth, FontStyle.Regular, GraphicsUnit.Pixel);
     }
 
