@@ -54,6 +54,19 @@ public class FiscalTests : IDisposable
     private static object Item(string name, decimal price, decimal quantity = 1, string taxCode = "А") =>
         new { name, price, quantity, taxCode };
 
+    // Sends the request once another caller's 100-item receipt is open on the device, and checks
+    // that receipt still prints whole.
+    private async Task<T> WhileAReceiptPrintsAsync<T>(Func<Task<T>> request)
+    {
+        var print = SendAsync("print", new { items = Enumerable.Range(1, 100).Select(i => Item("Артикл " + i, 10)).ToArray(), amount = 1000 });
+        while (!print.IsCompleted && !(await SendAsync("current-receipt")).Body.GetProperty("receiptOpen").GetBoolean()) { }
+        var result = await request();
+        var (status, body) = await print;
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(100, body.GetProperty("printedItems").GetArrayLength());
+        return result;
+    }
+
     [Fact]
     public async Task Health_answers_without_the_device()
     {
@@ -145,6 +158,12 @@ public class FiscalTests : IDisposable
         Assert.Equal(x.Closure.ToString(), Text(z, "closureNumber"));
         Assert.Equal(x.DayTotal, decimal.Parse(Text(z, "dailySalesTotal")!, CultureInfo.InvariantCulture));
         Assert.Equal((x.Closure + 1, 0m), await ControlReportAsync());
+
+        // Either report asked for while a receipt prints waits for it and counts it.
+        Assert.Equal((x.Closure + 1, 1000m), await WhileAReceiptPrintsAsync(ControlReportAsync));
+        (status, z) = await WhileAReceiptPrintsAsync(() => SendAsync("daily-report"));
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(2000m, decimal.Parse(Text(z, "dailySalesTotal")!, CultureInfo.InvariantCulture));
     }
 
     [Fact]
@@ -205,6 +224,9 @@ public class FiscalTests : IDisposable
         Assert.True((await SendAsync("current-receipt")).Body.GetProperty("receiptOpen").GetBoolean());
         Assert.Equal(HttpStatusCode.OK, (await SendAsync("resolve-stuck-receipt")).Status);
         Assert.Equal(HttpStatusCode.OK, (await SendAsync("print", new { items = new[] { Item("Вода", 40) }, amount = 40 })).Status);
+
+        // Asked for while another caller's receipt prints, it waits and finds nothing to resolve.
+        Assert.Equal(HttpStatusCode.OK, (await WhileAReceiptPrintsAsync(() => SendAsync("resolve-stuck-receipt"))).Status);
     }
 
     [Fact]

@@ -83,7 +83,12 @@ namespace FiscalPrinterService.Controllers
                 "Resolve stuck receipt requested (paymentType={0}, knownAmount={1})",
                 paymentType ?? "(use tracked/default)", knownAmount);
 
-            var result = _fiscalService.ResolveStuckReceipt(paymentType, knownAmount);
+            // Serialized with other fiscal documents on the same device.
+            FiscalResult result;
+            lock (_fiscalService.DocumentLock)
+            {
+                result = _fiscalService.ResolveStuckReceipt(paymentType, knownAmount);
+            }
             return result.Success ? Ok(result) : BadRequest(result);
         }
 
@@ -213,7 +218,12 @@ namespace FiscalPrinterService.Controllers
             {
                 _logger.LogInformation("Daily report (Z-report) requested");
 
-                var result = _fiscalService.PrintDailyReport();
+                // Serialized with other fiscal documents on the same device.
+                FiscalResult result;
+                lock (_fiscalService.DocumentLock)
+                {
+                    result = _fiscalService.PrintDailyReport();
+                }
                 if (result.Success)
                 {
                     _logger.LogInformation("Daily report printed successfully");
@@ -245,7 +255,12 @@ namespace FiscalPrinterService.Controllers
             {
                 _logger.LogInformation("Control report (X-report) requested");
 
-                var result = _fiscalService.PrintControlReport();
+                // Serialized with other fiscal documents on the same device.
+                FiscalResult result;
+                lock (_fiscalService.DocumentLock)
+                {
+                    result = _fiscalService.PrintControlReport();
+                }
                 if (result.Success)
                 {
                     _logger.LogInformation("Control report printed successfully");
