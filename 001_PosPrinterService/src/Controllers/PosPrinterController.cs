@@ -126,7 +126,7 @@ public class PosPrinterController : ControllerBase
             : (_printers.HasConfig("razdolzi") ? "razdolzi" : "prosmekta");
 
         _logger.LogInformation("Razdolzi requested for \"{0}\" ({1} items) on \"{2}\"",
-            request.Waiter, request.Items.Count, printerKey);
+            request.Waiter, request.Items?.Count ?? 0, printerKey);
         try
         {
             var config = _printers.GetConfig(printerKey);

@@ -51,7 +51,7 @@ internal static partial class RasterRenderer
             g.Clear(Color.White);
             g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
             // NoFontFallback keeps GDI+ from substituting glyphs from other fonts.
-            var fmt = (StringFormat)StringFormat.GenericTypographic.Clone();
+            using var fmt = (StringFormat)StringFormat.GenericTypographic.Clone();
             fmt.FormatFlags |= StringFormatFlags.NoFontFallback;
             var y = 0f;
             foreach (var (text, src, font) in rows)

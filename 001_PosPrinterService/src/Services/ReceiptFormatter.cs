@@ -140,7 +140,7 @@ public static class ReceiptFormatter
         b.Separator(w);
 
         // The item section and its separator are left out when no items were sold.
-        if (req.Items.Count > 0)
+        if (req.Items?.Count > 0)
         {
             b.Bold(true).Line("ПРОДАДЕНИ АРТИКЛИ").Bold(false);
             foreach (var it in req.Items)
