@@ -32,7 +32,7 @@ ldconfig
 # CUPS and the Windows printer queues
 lpstat -r 2>/dev/null | grep -q "is running" || cupsd
 for i in $(seq 50); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.2; done
-grep -o '"WindowsPrinterName": *"[^"]*"' "$root/001_PosPrinterService/src/appsettings.json" |
+grep -o '"WindowsPrinterName": *"[^"]*"' "$root/src/PosPrinterService/appsettings.json" |
     sed 's/.*: *"\(.*\)"/\1/' | while read -r queue; do
         lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v file:///dev/null
         cupsenable "$queue"
