@@ -712,8 +712,8 @@ namespace FiscalPrinterService
         {
             if (!EnsureConnected())
             {
-                var r = NotConnected();
-                return new CashMovementResult { Success = false, Message = r.Message, ErrorCode = r.ErrorCode, Timestamp = DateTime.Now };
+                var notConnected = NotConnected();
+                return new CashMovementResult { Success = false, Message = notConnected.Message, ErrorCode = notConnected.ErrorCode, Timestamp = DateTime.Now };
             }
 
             var verb = cashOut ? "cash-out" : "cash-in";
@@ -1043,29 +1043,29 @@ namespace FiscalPrinterService
             // Fixed-width layout: flag at 0, count at 1–4, amount at 5–13, tender at 14–22.
             // Shorter replies leave the missing fields at 0 or null.
             var isOpen = responseText.Length >= 1 && responseText[0] == '1';
-            var itemsRegistered = responseText.Length >= 5 && int.TryParse(responseText.Substring(1, 4).Trim(), out int i2) ? i2 : 0;
+            var itemsRegistered = responseText.Length >= 5 && int.TryParse(responseText.Substring(1, 4).Trim(), out int count) ? count : 0;
 
-            decimal amt;
+            decimal amountDue;
             if (responseText.Length < 14)
             {
-                amt = 0;
+                amountDue = 0;
             }
             else
             {
-                amt = ParseDeviceAmount(responseText.Substring(5, 9)).GetValueOrDefault();
+                amountDue = ParseDeviceAmount(responseText.Substring(5, 9)).GetValueOrDefault();
             }
 
-            decimal? td;
+            decimal? tendered;
             if (responseText.Length < 23)
             {
-                td = null;
+                tendered = null;
             }
             else
             {
-                td = ParseDeviceAmount(responseText.Substring(14, 9));
+                tendered = ParseDeviceAmount(responseText.Substring(14, 9));
             }
 
-            return (isOpen, itemsRegistered, amt, td);
+            return (isOpen, itemsRegistered, amountDue, tendered);
         }
 
         /// <summary>
@@ -1269,7 +1269,7 @@ namespace FiscalPrinterService
             var amountBytes = EcrTranslator.ConvertCp1251ToCyrillicByteArray(paymentType + F2(amount));
             var bytes = new List<byte>(1 + amountBytes.Length)
             {
-                (byte)0x09 // Tab
+                0x09 // Tab
             };
             bytes.AddRange(amountBytes);
             return bytes.ToArray();
@@ -1301,15 +1301,15 @@ namespace FiscalPrinterService
             bytes.AddRange(line1);
             if (line2.Length > 0)
             {
-                bytes.Add((byte)0x0A); // LF - separates the two description lines
+                bytes.Add(0x0A); // LF - separates the two description lines
                 bytes.AddRange(line2);
             }
-            bytes.Add((byte)0x09); // Tab - description field terminator
+            bytes.Add(0x09); // Tab - description field terminator
 
             // Marker byte placed before the tax code for a Macedonian product.
             if (item.IsMacedonianProduct)
             {
-                bytes.Add((byte)0x40);
+                bytes.Add(0x40);
             }
 
             bytes.Add(taxByte);
@@ -1530,14 +1530,14 @@ namespace FiscalPrinterService
             {
                 // A bare 46h with no amount only reads totals, so taking this snapshot never moves
                 // any cash.
-                var before = SendCommand(0x46, "");
-                if (before is not { ResultStatus: EcrResultStatus.Success })
+                var result = SendCommand(0x46, "");
+                if (result is not { ResultStatus: EcrResultStatus.Success })
                 {
                     return null;
                 }
-                var beforeText = GetResponseText(before);
-                Console.WriteLine($"→ 46H (totals) raw response: '{beforeText}'");
-                var parts = beforeText.Split(',');
+                var responseText = GetResponseText(result);
+                Console.WriteLine($"→ 46H (totals) raw response: '{responseText}'");
+                var parts = responseText.Split(',');
                 // The totals are at fields 2 and 3, so a reply with fewer than four fields is
                 // taken as unreadable.
                 if (parts.Length < 4)
