@@ -44,7 +44,7 @@ internal static partial class RasterRenderer
         }
 
         // At least one pixel high, so an empty line list still yields a valid bitmap.
-        var heightPx = Math.Max(1, rows.Sum(w => (int)Math.Ceiling(w.Font.GetHeight())));
+        var heightPx = Math.Max(1, rows.Sum(row => (int)Math.Ceiling(row.Font.GetHeight())));
         using var bmp = new Bitmap(widthPx, heightPx, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bmp))
         {

@@ -178,13 +178,13 @@ public static class ReceiptFormatter
     private static string FormatPeriod(string from, string to)
     {
         // "2026-04-08" → "08.04.2026"
-        string f(string d) => DateTime.TryParseExact(d, "yyyy-MM-dd", null,
-            System.Globalization.DateTimeStyles.None, out var dt) ? dt.ToString("dd.MM.yyyy") : d ?? "";
-        var a = f(from); var b = f(to);
+        string FormatDate(string date) => DateTime.TryParseExact(date, "yyyy-MM-dd", null,
+            System.Globalization.DateTimeStyles.None, out var parsed) ? parsed.ToString("dd.MM.yyyy") : date ?? "";
+        var fromText = FormatDate(from); var toText = FormatDate(to);
         // With one side empty only the other is shown, and equal dates show once, so a single day
         // prints as one date rather than a range.
-        if (string.IsNullOrEmpty(a)) return b;
-        if (string.IsNullOrEmpty(b) || a == b) return a;
-        return $"{a} - {b}";
+        if (string.IsNullOrEmpty(fromText)) return toText;
+        if (string.IsNullOrEmpty(toText) || fromText == toText) return fromText;
+        return $"{fromText} - {toText}";
     }
 }
